@@ -185,6 +185,7 @@ namespace PathPlanning
         {
             int episodeNumber = 0;
 
+            Time.Reset();
             Time.Start();
 
             do
