@@ -40,6 +40,7 @@ namespace PathPlanning
 
         public MapState(bool offgrid, Random r)
         {
+            VisitCount = 0;
             if (offgrid)
             {
                 VisitCount = 2000000000;
@@ -47,7 +48,6 @@ namespace PathPlanning
                 IsObstacle = true;
                 Reward = -10000;
             }
-            VisitCount = 0;
             rng = r;
         }
 
@@ -302,11 +302,9 @@ namespace PathPlanning
             int counter = 0;
             foreach (MapState n in _NeighbourList)
             {
-                if (n.VValue > max)
-                {
-                    max = n.VValue;
-                    if (counter == 0 || counter == 2 || counter == 5 || counter == 7) max = diag * max;
-                }
+                double value = n.VValue;
+                if (counter == 0 || counter == 2 || counter == 5 || counter == 7) value = diag * value;
+                if (value > max) max = value;
                 counter++;
             }
 

@@ -261,8 +261,9 @@ namespace PathPlanning
                 return false;
             }
             ActualState = nextState;
-            // The walk has no step limit; it ends only on reaching GoalState. The length for each
-            // cell uses chosenAction from the previous greedy pick.
+            // The walk ends on reaching GoalState, or, like a Q-learning episode, after
+            // gridSize * gridSize * 2 steps, when the greedy moves go round in a loop. The length
+            // for each cell uses chosenAction from the previous greedy pick.
             do
             {
                 ActualState = nextState;
@@ -278,7 +279,12 @@ namespace PathPlanning
                     Eps_Greedy(0, ActualState);                   
                 }
             }
-            while (ActualState != GoalState);
+            while ((ActualState != GoalState) && (_QPath.Count < gridSize * gridSize * 2));
+            if (ActualState != GoalState)
+            {
+                MessageBox.Show("Path is not found under these conditions");
+                return false;
+            }
             return true;
         }
 
@@ -420,7 +426,7 @@ namespace PathPlanning
                 // never blocked.
                 GenerateObstacles(25, -100, map, gridsize);
 
-                LQTrainScenario();
+                LQTrainScenario(map);
             }
             LQPolicyLearningTime.Stop();
 
@@ -442,11 +448,11 @@ namespace PathPlanning
         /// <summary>
         /// algorithm that learn policy to given scenario
         /// </summary>
-        public void LQTrainScenario()
+        public void LQTrainScenario(MapState[,] map)
         {
             int episodeNumber = 0;
 
-            foreach (MapState state in _Map)
+            foreach (MapState state in map)
                 state.VisitCount = 0;        
 
             // Variant 1 discounts with 0.5; the other variants use Gamma.

@@ -125,12 +125,15 @@ namespace PathPlanning.Tests
         public void LazyQTrainingLeavesTheMapAsItWas()
         {
             var form = WallForm();
+            form.LazyQPathClick(null, EventArgs.Empty);
+            int[] visits = form.Planner._Map.Cast<MapState>().Select(s => s.VisitCount).ToArray();
             int[,] before = form.Planner.CreateSimpleMap();
             MapState start = form.Planner.StartState;
             MapState goal = form.Planner.GoalState;
             form.TrainLazyQClick(null, EventArgs.Empty);
             Assert.NotEmpty(form.Planner._LQPolicyList);
             Assert.Equal(before, form.Planner.CreateSimpleMap());
+            Assert.Equal(visits, form.Planner._Map.Cast<MapState>().Select(s => s.VisitCount));
             Assert.Same(start, form.Planner.StartState);
             Assert.Same(goal, form.Planner.GoalState);
         }

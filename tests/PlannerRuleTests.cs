@@ -90,6 +90,17 @@ namespace PathPlanning.Tests
         }
 
         [Fact]
+        public void RLLMaxDiscountsDiagonalNeighboursBeforeComparing()
+        {
+            MapState cell = planner._Map[1, 1];
+            planner._Map[1, 0].VValue = 50;
+            planner._Map[2, 0].VValue = 50.3;
+            Assert.Equal(50, cell.RLLGetMaxNeighbour(0.99));
+            planner._Map[2, 2].VValue = 60;
+            Assert.Equal(59.4, cell.RLLGetMaxNeighbour(0.99), 6);
+        }
+
+        [Fact]
         public void ActionIndexIsTheNeighbourOffset()
         {
             int[,] offsets = { { -1, -1 }, { 0, -1 }, { 1, -1 }, { -1, 0 }, { 1, 0 }, { -1, 1 }, { 0, 1 }, { 1, 1 } };
