@@ -310,15 +310,15 @@ namespace PathPlanning
                 {
                     if (currentstate.VisitCount >= 0)
                     {                    
-                        long pomocna = 20000000000L;
+                        long fewestVisits = 20000000000L;
                         // Neighbours are read from ActualState, not from currentstate, because in
                         // the lazy Q methods currentstate is a policy entry rather than a cell on
                         // the map.
                         for (int i = 0; i < ActualState._ValidActionsByDirection.Count(); i++)
                         {
-                            if (ActualState._NeighbourList[ActualState._ValidActionsByDirection[i]].VisitCount <= pomocna)
+                            if (ActualState._NeighbourList[ActualState._ValidActionsByDirection[i]].VisitCount <= fewestVisits)
                             {
-                                pomocna = ActualState._NeighbourList[ActualState._ValidActionsByDirection[i]].VisitCount;
+                                fewestVisits = ActualState._NeighbourList[ActualState._ValidActionsByDirection[i]].VisitCount;
                                 chosenAction = ActualState._ValidActionsByDirection[i];
                             }
                         }
