@@ -510,7 +510,7 @@ namespace PathPlanning
                 // The Q update is applied to the shared policy entry, not to the map cell, so
                 // values carry over to every later scenario whose situation matches by Equals.
                 _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction] = _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction] +
-                    Alpha * (setReward(LQVariant) + GammaByVariant * _LQPolicyList[nextPositionInPolicy].QDirectionDependantQMax() - _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction]);
+                    Alpha * (getReward(LQVariant) + GammaByVariant * _LQPolicyList[nextPositionInPolicy].QDirectionDependantQMax() - _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction]);
             }
             else
             {
@@ -518,11 +518,11 @@ namespace PathPlanning
             }
         }
         /// <summary>
-        /// sets reward for a chosen variant
+        /// gives the reward of the step just chosen, by variant
         /// </summary>
         /// <param name="variant"></param>
         /// <returns></returns>
-        private double setReward(int variant)
+        private double getReward(int variant)
         {
             double distanceToGoalActual = Math.Sqrt(Math.Pow(ActualState.XPosition - GoalState.XPosition , 2) + Math.Pow(ActualState.YPosition - GoalState.YPosition , 2));
             double distanceToGoalNext = Math.Sqrt(Math.Pow(nextState.XPosition - GoalState.XPosition, 2) + Math.Pow(nextState.YPosition - GoalState.YPosition, 2));
@@ -647,7 +647,7 @@ namespace PathPlanning
                         nextPositionInPolicy = findStateInQPolicyList(nextState);
 
                         _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction] = _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction] +
-                            Alpha * (setReward(LQVariant) + GammaByVariant * _LQPolicyList[nextPositionInPolicy].QDirectionDependantQMax() - _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction]);
+                            Alpha * (getReward(LQVariant) + GammaByVariant * _LQPolicyList[nextPositionInPolicy].QDirectionDependantQMax() - _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction]);
                     }
                 }
                 else
