@@ -630,19 +630,19 @@ namespace PathPlanning
                     
                     if (ActualState != GoalState) 
                     {
-                        int potential = 0;
+                        int retries = 0;
                         Eps_Greedy(0, _LQPolicyList[actualPositionInPolicy]);
                         // A move back onto the path is penalised with reward -1 and the choice is
                         // redone, at most 10 times. After that, the last choice is kept even if it
                         // revisits.
-                        while ((_LQPath.Contains(nextState))&&(potential<10))
+                        while ((_LQPath.Contains(nextState))&&(retries<10))
                         {
                             nextPositionInPolicy = findStateInQPolicyList(nextState);
 
                             _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction] = _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction] +
                                  Alpha * (-1 + GammaByVariant * _LQPolicyList[nextPositionInPolicy].QDirectionDependantQMax() - _LQPolicyList[actualPositionInPolicy]._QValues[chosenAction]);
                             Eps_Greedy(0, _LQPolicyList[actualPositionInPolicy]);
-                            potential++;
+                            retries++;
                         }
                         nextPositionInPolicy = findStateInQPolicyList(nextState);
 
