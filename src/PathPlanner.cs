@@ -706,7 +706,6 @@ namespace PathPlanning
         /// </summary>
         public void EvaluateNeighbours()
         {
-            int i = 0;
             _open.Remove(ActualState);
 
             foreach (MapState state in ActualState._NeighbourList)
@@ -721,7 +720,6 @@ namespace PathPlanning
                     if (state.IsObstacle == false)
                         _open.Add(state);
                 }
-                i++;
             }
         }
 
